@@ -789,6 +789,20 @@ namespace BRITEREX
         }
     }
 
+    public struct ExVertex
+    {
+        public ExVector worldPos;
+        public ExVector normal;
+        public byte u;
+        public byte v;
+        public uint colour;
+    }
+
+    public struct ExPolygon
+    {
+        public ExMaterial material;
+    }
+
     public class ExMaterial
     {
         public ushort ID;
