@@ -105,7 +105,10 @@ namespace Microsoft.DirectX.Direct3D
 
         public void BeginScene() { FacesDrawn.Clear(); }
         public void EndScene() { }
-        public void Present() { }
+        // Nothing is drawn, so there is no frame to show: the window system gets its turn instead. Under Mono a
+        // paint handler that invalidates its window each time, as a render loop does, would otherwise hold back
+        // input and the other windows' paints.
+        public void Present() { Application.DoEvents(); }
         public void Dispose() { }
     }
 }
