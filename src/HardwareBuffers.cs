@@ -131,6 +131,7 @@ namespace BRITEREX
             try
             {
                 string sPath = useFullPath ? FullPath : FileName;
+                if (!overwrite && File.Exists(sPath)) return false;
 
                 int rp = 0;
                 System.Drawing.Rectangle r = new Rectangle(0, 0, 256, 256);

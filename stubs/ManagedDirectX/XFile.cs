@@ -57,7 +57,7 @@ namespace Microsoft.DirectX.Direct3D
             {
                 x.Begin("Material");
                 WriteColor(x, materials[m].Material3D.Diffuse);
-                x.Floats(0);
+                x.Float(0, ";\n");
                 x.Floats(0, 0, 0);
                 x.Text(";\n");
                 x.Floats(0, 0, 0);
@@ -166,7 +166,7 @@ namespace Microsoft.DirectX.Direct3D
     internal class XWriter
     {
         private readonly bool binary;
-        private readonly StringBuilder text = new StringBuilder();
+        private readonly StringBuilder text = new StringBuilder("\n");
         private readonly BinaryWriter tokens = new BinaryWriter(new MemoryStream());
         private readonly List<int> ints = new List<int>();
         private readonly List<float> floats = new List<float>();
