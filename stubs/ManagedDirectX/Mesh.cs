@@ -11,7 +11,7 @@ namespace Microsoft.DirectX.Direct3D
     [Flags] public enum MeshFlags { Managed = 0x220 }
     [Flags] public enum WeldEpsilonsFlags { WeldPartialMatches = 1 }
     public enum XFileFormat { Binary = 0, Text = 1, Compressed = 2 }
-    public enum EffectDefaultType { String = 0, Floats = 1, Dword = 2 }
+    public enum EffectDefaultType { String = 0, Floats = 1 }
 
     public struct WeldEpsilons { }
 
