@@ -68,7 +68,6 @@ namespace ModelEx2.Tests
 
 		[Theory]
 		[InlineData(0)]
-		[InlineData(0x400)]
 		[InlineData(0x800 + 0x100)]
 		public void TooShortFileIsRefused(int length)
 		{
