@@ -12,7 +12,6 @@ namespace Microsoft.DirectX.Direct3D
 {
     public partial class Mesh
     {
-        private const string Header = "xof 0303";
 
         public void Save(string filename, int[] adjacency, ExtendedMaterial[] materials, XFileFormat format)
         {
