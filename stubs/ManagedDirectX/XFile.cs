@@ -12,7 +12,6 @@ namespace Microsoft.DirectX.Direct3D
 {
     public partial class Mesh
     {
-
         public void Save(string filename, int[] adjacency, ExtendedMaterial[] materials, XFileFormat format)
         {
             Save(filename, adjacency, materials, null, format);
