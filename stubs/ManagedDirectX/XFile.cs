@@ -391,7 +391,8 @@ namespace Microsoft.DirectX.Direct3D
         {
             Take();
             if (IsName(null)) Take();
-            if (!(Take() is char)) throw new DirectXException("Expected {");
+            if (!Is('{')) throw new DirectXException("Expected {");
+            pos++;
         }
 
         private void Close()
