@@ -65,10 +65,10 @@ namespace BRITEREX
                 try
                 {
                     DefaultFileNames();
+                    _DirectoryName = Path.GetFullPath(value);
                     if (_FileName != "")
                     {
                         _FullPath = Path.Combine(value, _FileName);
-                        _DirectoryName = Path.GetFullPath(value);
                     }
                 }
                 catch (Exception)
@@ -146,12 +146,12 @@ namespace BRITEREX
                         bmp.SetPixel(j, i, Color.FromArgb(pixelColorAsInt));
                     }
                 }
+                texture.UnlockRectangle(0);
                 if (!Directory.Exists(DirectoryName))
                 {
                     Directory.CreateDirectory(DirectoryName);
                 }
                 bmp.Save(sPath, System.Drawing.Imaging.ImageFormat.Png);
-                texture.UnlockRectangle(0);
 
             }
             catch (Exception)

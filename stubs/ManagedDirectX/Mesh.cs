@@ -281,20 +281,24 @@ namespace Microsoft.DirectX.Direct3D
     {
         internal int Width, Height;
         internal int[] Pixels;
+        private bool locked;
 
-        // The rect's pixels as 32-bit ARGB, row by row.
+        // The rect's pixels as 32-bit ARGB, row by row; the texture stays locked until UnlockRectangle.
         public GraphicsStream LockRectangle(int level, Rectangle rect, LockFlags flags, out int pitch)
         {
+            if (locked)
+                throw new DirectXException("The texture is already locked");
             if (rect.X < 0 || rect.Y < 0 || rect.Right > Width || rect.Bottom > Height)
                 throw new DirectXException("The rectangle lies outside the texture");
             pitch = rect.Width * 4;
             byte[] bytes = new byte[pitch * rect.Height];
             for (int y = 0; y < rect.Height; y++)
                 Buffer.BlockCopy(Pixels, ((rect.Y + y) * Width + rect.X) * 4, bytes, y * pitch, pitch);
+            locked = true;
             return new GraphicsStream(bytes);
         }
 
-        public void UnlockRectangle(int level) { }
+        public void UnlockRectangle(int level) { locked = false; }
     }
 
     public static class TextureLoader

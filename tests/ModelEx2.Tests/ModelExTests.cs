@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Reflection;
@@ -33,6 +34,32 @@ namespace ModelEx2.Tests
 			typeof(Control).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new[] {args});
 		}
 
+		private static IEnumerable<Control> Controls(Control owner)
+		{
+			return owner.Controls.Cast<Control>().SelectMany(c => new[] {c}.Concat(Controls(c)));
+		}
+
+		// Answers the file dialog that the next click opens: picks the filter and the file, then presses the button.
+		private static void Answer(string filter, string file, string button)
+		{
+			Timer timer = new Timer {Interval = 50};
+			timer.Tick += (sender, e) =>
+			{
+				Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal);
+				if(dialog == null) return;
+				timer.Dispose();
+				ComboBox[] boxes = Controls(dialog).OfType<ComboBox>().Where(b => b.GetType() == typeof(ComboBox)).ToArray();
+				if(filter != null)
+				{
+					ComboBox filters = boxes.First(b => b.FindStringExact(filter) >= 0);
+					filters.SelectedIndex = filters.FindStringExact(filter);
+					boxes.First(b => b != filters).Text = file;
+				}
+				Controls(dialog).OfType<Button>().First(b => b.Text == button).PerformClick();
+			};
+			timer.Start();
+		}
+
 		[Fact]
 		public void StartsWithTheWindowAndItsMenus()
 		{
@@ -45,6 +72,22 @@ namespace ModelEx2.Tests
 				Assert.False(Field<TabOnlyButton>(form, "loadTexture").Enabled);
 				Item(form, "File", "Exit").PerformClick();
 				Assert.True(form.IsDisposed);
+			}
+		}
+
+		[Fact]
+		public void OpenLoadsThePickedMeshAndNothingWhenCancelled()
+		{
+			using(ModelEx form = Start())
+			{
+				Answer(null, null, "Cancel");
+				Item(form, "File", "Open...").PerformClick();
+				Assert.False(Item(form, "File", "Save As...").Enabled || Item(form, "File", "Save All...").Enabled);
+
+				Answer("All Files (*.*)", SoulReaverFiles.Object(), "Open");
+				Item(form, "File", "Open...").PerformClick();
+				Assert.Equal(new[] {"raziel-000.png", "raziel-001.png", "(None)"}, Field<ComboBox>(form, "texturesList").Items.Cast<string>());
+				Assert.True(Item(form, "File", "Save As...").Enabled);
 			}
 		}
 

@@ -66,6 +66,20 @@ namespace ModelEx2.Tests
 			Assert.Equal("kept", File.ReadAllText(Path.Combine(folder, "raziel-000.png")));
 			Assert.Equal("kept", File.ReadAllText(Path.Combine(folder, "SoulReaver1Object.fx")));
 			Assert.True(File.Exists(Path.Combine(folder, "raziel.x")));
+			loader.LoadDXMesh(Path.Combine(folder, "raziel.x"));
+			Assert.Equal(MeshLoader.EffectType.SR1Object, loader.EffectMode);
+		}
+
+		[Fact]
+		public void SaveAllWritesATextureThatCouldNotBeWrittenBefore()
+		{
+			loader.LoadGexMesh(SoulReaverFiles.Object());
+			loader.LoadTexture(Page("raziel-000.png", Color.Red), 0);
+			Directory.CreateDirectory(Path.Combine(folder, "blocked", "raziel-000.png"));
+			loader.SaveDXMesh(Path.Combine(folder, "blocked", "raziel.x"), XFileFormat.Text, true);
+			loader.SaveDXMesh(Path.Combine(folder, "raziel.x"), XFileFormat.Text, true);
+
+			Assert.True(File.Exists(Path.Combine(folder, "raziel-000.png")));
 		}
 
 		[Fact]
@@ -76,6 +90,11 @@ namespace ModelEx2.Tests
 			Assert.Equal(new[] {"raziel-000.png", "raziel-001.png", "stone.png"}, loader.TextureNames);
 			Assert.NotNull(Field<ExtendedTexture[]>(loader, "textures")[2].texture);
 			Assert.False(loader.LoadTexture(Path.Combine(folder, "missing.png"), 1));
+
+			ExtendedTexture named = new ExtendedTexture();
+			named.DirectoryName = Path.Combine(folder, "textures");
+			named.FileName = "stone.png";
+			Assert.True(named.Load(Field<Device>(loader, "device"), true));
 		}
 	}
 }

@@ -452,7 +452,7 @@ namespace BRITEREX
 			{
 				try
                 {
-					if (dlg.FilterIndex < 4)
+					if (dlg.FilterIndex < 4 || (dlg.FilterIndex == 5 && Path.GetExtension(dlg.FileName).ToLower() != ".x"))
 						GexMesh.LoadGexMesh(dlg.FileName);
 					else
 						GexMesh.LoadDXMesh(dlg.FileName);
@@ -466,7 +466,7 @@ namespace BRITEREX
                 UpdateTextureList();
 			}
 
-			if (success)
+			if (result == DialogResult.OK && success)
 			{
 				loadTexture.Enabled = true;
 				fileLoadTextures.Enabled = true;

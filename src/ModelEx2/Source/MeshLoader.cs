@@ -69,7 +69,7 @@ namespace BRITEREX
 			blankMaterial = new Material();
 			blankMaterial.Diffuse = System.Drawing.Color.White;
 
-			CreateDevice();
+			if(!CreateDevice()) throw new DirectXException("The Direct3D device could not be created.");
 			SetUpDevice();
 			SetUpLighting();
 			SetupCamera();
@@ -353,7 +353,7 @@ namespace BRITEREX
 			{
 				string folder = Path.GetDirectoryName(fileName);
 				ExtendedMaterial[] exMaterials = ExMaterials(ref textures, ref materials, true);
-				string effectFile = "";
+				string effectFile = EffectFileName(fileName);
 				if(saveEffectFile)
 				{ // Save new effect file
 					effectFile = SaveDXEffect(folder, EffectMode);
@@ -650,7 +650,7 @@ namespace BRITEREX
 		{
 			get
 			{
-				if(importFile == null) return EffectType.Default;
+				if(importFile == null) return _effectMode;
 				if(importFile.isObject) return EffectType.SR1Object;
 				if(importFile.isArea) return EffectType.SR1Area;
 				return EffectType.Default;
