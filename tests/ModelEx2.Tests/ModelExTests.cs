@@ -39,16 +39,21 @@ namespace ModelEx2.Tests
 			return owner.Controls.Cast<Control>().SelectMany(c => new[] {c}.Concat(Controls(c)));
 		}
 
-		// Answers the file dialog that the next click opens: picks the filter and the file, then presses the button.
-		private static void Answer(string filter, string file, string button)
+		// Answers the file dialog that a click opens: picks the filter and the file, then presses the button.
+		// A message box after it is closed, so that a failed load fails the test and does not hang it.
+		private static Timer Answer(string filter, string file, string button)
 		{
 			Timer timer = new Timer {Interval = 50};
 			timer.Tick += (sender, e) =>
 			{
-				Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal);
+				Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && f.Visible);
 				if(dialog == null) return;
-				timer.Dispose();
 				ComboBox[] boxes = Controls(dialog).OfType<ComboBox>().Where(b => b.GetType() == typeof(ComboBox)).ToArray();
+				if(boxes.Length == 0)
+				{
+					dialog.Close();
+					return;
+				}
 				if(filter != null)
 				{
 					ComboBox filters = boxes.First(b => b.FindStringExact(filter) >= 0);
@@ -58,6 +63,7 @@ namespace ModelEx2.Tests
 				Controls(dialog).OfType<Button>().First(b => b.Text == button).PerformClick();
 			};
 			timer.Start();
+			return timer;
 		}
 
 		[Fact]
@@ -80,12 +86,10 @@ namespace ModelEx2.Tests
 		{
 			using(ModelEx form = Start())
 			{
-				Answer(null, null, "Cancel");
-				Item(form, "File", "Open...").PerformClick();
+				using(Answer(null, null, "Cancel")) Item(form, "File", "Open...").PerformClick();
 				Assert.False(Item(form, "File", "Save As...").Enabled || Item(form, "File", "Save All...").Enabled);
 
-				Answer("All Files (*.*)", SoulReaverFiles.Object(), "Open");
-				Item(form, "File", "Open...").PerformClick();
+				using(Answer("All Files (*.*)", SoulReaverFiles.Object(), "Open")) Item(form, "File", "Open...").PerformClick();
 				Assert.Equal(new[] {"raziel-000.png", "raziel-001.png", "(None)"}, Field<ComboBox>(form, "texturesList").Items.Cast<string>());
 				Assert.True(Item(form, "File", "Save As...").Enabled);
 			}
