@@ -864,10 +864,10 @@ namespace BRITEREX
 
         public void Push(ExBSPTree tree)
         {
-            Node newNode = this.currentNode;
+            Node lastNode = this.currentNode;
             this.currentNode = new Node();
             this.currentNode.tree = tree;
-            this.currentNode.lastNode = newNode;
+            this.currentNode.lastNode = lastNode;
         }
 
         public ExBSPTree Pop()
