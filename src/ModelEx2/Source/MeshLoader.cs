@@ -320,8 +320,8 @@ namespace BRITEREX
 
 			int ext = fileName.LastIndexOf(".");
 			if(ext < 0) ext = fileName.Length;
-			int i2 = fileName.LastIndexOf(@"\")+1;
-			_name = fileName.Substring(i2, ext - i2);
+			int nameStart = fileName.LastIndexOf(@"\")+1;
+			_name = fileName.Substring(nameStart, ext - nameStart);
 
 			importFile = null;
 		    _effectMode = EffectType.Default;
