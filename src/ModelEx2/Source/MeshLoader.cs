@@ -488,7 +488,7 @@ namespace BRITEREX
 				{
 					verts[i] = new CustomVertex.PositionNormalTextured(
 						100.0f*importFile.vertices[i].worldPos.x, 100.0f*importFile.vertices[i].worldPos.z, 100.0f*importFile.vertices[i].worldPos.y,
-						(float)importFile.vertices[i].normal.x, (float)importFile.vertices[i].normal.z, (float)importFile.vertices[i].normal.y,
+						importFile.vertices[i].normal.x, importFile.vertices[i].normal.z, importFile.vertices[i].normal.y,
 						importFile.vertices[i].u/255.0f + 1/510.0f, importFile.vertices[i].v/255.0f + 1/510.0f);
 				}
 				mesh.VertexBuffer.SetData(verts, 0, 0);
